@@ -1,6 +1,7 @@
 // Stand-in for the mod loader's API (BepInEx): the plug-in attribute, the plug-in base class with
 // its settings file and log, and setting entries. Only what the plug-in and its host use.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -47,25 +48,29 @@ namespace BepInEx.Configuration
     /// <summary>Reads `Key = value` lines under `[Section]` headers; '#' starts a comment line.</summary>
     public class ConfigFile
     {
-        private readonly string _path;
+        private readonly Dictionary<(string Section, string Key), string> _values = new Dictionary<(string Section, string Key), string>();
 
-        public ConfigFile(string path) => _path = path;
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+        /// <summary>Reads the file once; a missing file leaves every setting at its default.</summary>
+        public ConfigFile(string path)
         {
-            var entry = new ConfigEntry<T> { Value = defaultValue };
-            if (!File.Exists(_path)) return entry;
+            if (!File.Exists(path)) return;
             string current = null;
-            foreach (var raw in File.ReadAllLines(_path))
+            foreach (var raw in File.ReadAllLines(path))
             {
                 var line = raw.Trim();
                 if (line.StartsWith("[") && line.EndsWith("]")) current = line.Substring(1, line.Length - 2);
-                else if (current == section && !line.StartsWith("#") && line.IndexOf('=') is var eq and > 0
-                         && line.Substring(0, eq).Trim() == key)
-                    entry.Value = (T)Convert.ChangeType(line.Substring(eq + 1).Trim(), typeof(T), CultureInfo.InvariantCulture);
+                else if (current != null && !line.StartsWith("#") && line.IndexOf('=') is var eq and > 0)
+                    _values[(current, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
-            return entry;
         }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
+            new ConfigEntry<T>
+            {
+                Value = _values.TryGetValue((section, key), out var text)
+                    ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
+                    : defaultValue
+            };
     }
 }
 
